@@ -27,7 +27,7 @@ static class ProfileStore
             var text = File.ReadAllText(path, Encoding.UTF8).Trim();
             var combined = Convert.FromBase64String(text);
             if (combined.Length < SaltSize) return null;
-            return combined[..SaltSize];
+            return combined.Take(SaltSize).ToArray();
         }
         catch { return null; }
     }
@@ -57,8 +57,8 @@ static class ProfileStore
         {
             var combined = Convert.FromBase64String(base64);
             if (combined.Length < SaltSize + AES_IV_SIZE + 1) return null;
-            var iv = combined[SaltSize..(SaltSize + AES_IV_SIZE)];
-            var cipher = combined[(SaltSize + AES_IV_SIZE)..];
+            var iv = combined.Skip(SaltSize).Take(AES_IV_SIZE).ToArray();
+            var cipher = combined.Skip(SaltSize + AES_IV_SIZE).ToArray();
 
             using var aes = Aes.Create();
             aes.KeySize = 256;

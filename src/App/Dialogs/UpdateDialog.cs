@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
-using ct;
 
 namespace App.Dialogs
 {
@@ -23,7 +22,7 @@ namespace App.Dialogs
             try
             {
                 string text = Strings.Ch();
-                if (!(license?.Edition() == Strings.c() || (license?.MaxDevices() ?? 999999) < 999999) && license?.CustomerName() != null && DateTime.TryParse(license.CustomerName(), out DateTime result))
+                if (!(license?.Edition == Strings.c() || (license?.MaxDevices ?? 999999) < 999999) && license?.CustomerName != null && DateTime.TryParse(license.CustomerName, out DateTime result))
                 {
                     text = string.Format("{0}{1:" + Strings.bW() + "}", new object[2] { Strings.CI(), result });
                 }
