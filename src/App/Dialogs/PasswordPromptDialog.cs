@@ -11,7 +11,7 @@ class PasswordPromptDialog : Form
     {
         Text            = title;
         ClientSize      = new Size(400, 210);
-        StartPosition   = FormStartPosition.CenterParent;
+        StartPosition   = FormStartPosition.CenterScreen;
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox     = false;
         MinimizeBox     = false;
