@@ -2,28 +2,49 @@ using App.Dialogs;
 
 namespace MiriLia.Tests;
 
-public class ProfileStoreTests
+public class ProfileStoreTests : VaultTest
 {
     [Fact]
-    public void SavedVaultLoadsBackWithTheSameKeyAndNotWithAnother()
+    public void ASavedVaultLoadsBackWithTheSameKeyAndQuotesBackslashesLineBreaks_TheWrongKeyDoesNotDecryptIt()
     {
-        string path = Path.GetTempFileName();
-        try
-        {
-            var salt = new byte[16]; new Random(1).NextBytes(salt);
-            byte[] key = ProfileStore.DeriveKey("correcta-1", salt);
-            var entry = new BackupRecord();
-            entry.SetSourcePath("Banco"); entry.SetTargetPath("ana"); entry.SetLastResult("p4ss");
-            ProfileStore.SaveProfile(path, key, salt, new List<BackupRecord> { entry }, new List<string> { "Grupo 001" });
+        var entry = Entry("Dice \"hola\"", group: "Grupo \"A\"", user: "C:\\Users\\ana", password: "p\\\"q", description: "línea 1\nlínea 2\r\nfin");
+        WriteGroups(new[] { "Grupo \"A\"" }, entry);
 
-            var (entries, groups) = ProfileStore.LoadProfile(path, ProfileStore.DeriveKey("correcta-1", ProfileStore.ReadSalt(path)!));
-            Assert.Equal("Banco", Assert.Single(entries).GetSourcePath());
-            Assert.Equal("p4ss", entries[0].GetLastResult());
-            Assert.Equal(new[] { "Grupo 001" }, groups);
+        string[] values(BackupRecord e) => new[] { e.GetSourcePath(), e.GetTargetPath(), e.GetLastResult(), e.GetRemarks(), e.GetTitle() };
+        var (entries, groups) = Read();
+        Assert.Equal(values(entry), values(entries.Single()));
+        Assert.Equal(new[] { "Grupo \"A\"" }, groups);
+        Assert.Null(ProfileStore.Decrypt(File.ReadAllText(VaultPath), ProfileStore.DeriveKey("otra-clave", ProfileStore.ReadSalt(VaultPath)!)));
+    }
 
-            byte[] wrongKey = ProfileStore.DeriveKey("otra-clave", salt);
-            Assert.Null(ProfileStore.Decrypt(File.ReadAllText(path).Trim(), wrongKey));
-        }
-        finally { File.Delete(path); }
+    [Fact]
+    public void TheOlderBareArrayFormatLoadsWithItsGroups()
+    {
+        File.WriteAllText(VaultPath, ProfileStore.Encrypt("[{\"id\":\"1\",\"group\":\"Viejo\",\"name\":\"Alfa\",\"user\":\"ana\"}]", Key, new byte[16]));
+
+        var (entries, groups) = Read();
+        Assert.Equal(new[] { "Alfa", "ana", "Viejo", "Viejo" }, new[] { entries[0].GetSourcePath(), entries[0].GetTargetPath(), entries[0].GetTitle(), groups.Single() });
+    }
+
+    [Fact]
+    public void SerializeAndDeserializeRoundTripForUndo()
+    {
+        var entries = new List<BackupRecord> { Entry("Alfa", user: "a\"1"), Entry("Beta", group: "Trabajo", description: "x\ny") };
+
+        var (back, groups) = ProfileStore.Deserialize(ProfileStore.Serialize(entries, new List<string> { "Grupo 001", "Trabajo", "Vacío" }));
+
+        Assert.Equal(new[] { "Grupo 001", "Trabajo", "Vacío" }, groups);
+        Func<BackupRecord, string> text = e => e.GetSourcePath() + e.GetTargetPath() + e.GetRemarks() + e.GetTitle() + e.GetId();
+        Assert.Equal(entries.Select(text), back.Select(text));
+    }
+
+    [Fact]
+    public void AMissingOrEmptyFileGivesTheDefaultGroup()
+    {
+        var missing = Read();
+        File.WriteAllText(VaultPath, "");
+
+        foreach (var (entries, groups) in new[] { missing, Read() })
+            Assert.Equal(new[] { Strings.Grupo001 }, groups.Concat(entries.Select(e => e.GetSourcePath())));
     }
 }
