@@ -50,7 +50,8 @@ public class StartTests : VaultTest
         RegistryStore.WriteValue(AppName, VaultPath);
         FileLock.AcquireLock(VaultPath);
         Ui.Run(Program.Main, Ui.Password(Password),
-            () => Ui.All<Label>(Ui.Dialog(VaultTitleBlocked)!).Any(l => l.Text.StartsWith(LockedByPrefix + Environment.MachineName + LockedBySince)),
+            () => Ui.Dialog(VaultTitleBlocked) is Form form
+                  && Ui.All<Label>(form).Any(l => l.Text.StartsWith(LockedByPrefix + Environment.MachineName + LockedBySince)),
             Ui.Answer(VaultTitleBlocked, Accept),
             Ready, () => Window.Text == VaultTitleBlocked && !Button(AddEntry).Enabled, Ui.CloseVault);
 
