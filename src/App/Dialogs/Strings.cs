@@ -37,7 +37,7 @@ static class Strings
     public static string TimestampFormat => BR();
     public static string aK() => "N";
     public static string GuidFormat => aK();
-    public static string DateFormat => "dd/MM/yyyy";
+    public static string DateFormat => bW();
     public static string bW() => "dd/MM/yyyy";
     public static string S() => "|";
     public static string s() => "-";
@@ -276,7 +276,7 @@ static class Strings
     public static string bi() => "Crear nuevo";
     public static string bJ() => "Mover archivo";
     public static string bj() => "Mostrar en carpeta";
-    public static string bK() => "Aceptar";
+    public static string bK() => Accept;
     public static string CQ() => "No se pudo mover el archivo: ";
     public static string Bj() => "Copias de seguridad";
     public static string BK() => "Copias de seguridad automáticas";
