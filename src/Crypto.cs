@@ -191,7 +191,7 @@ static class ProfileStore
         var listText = m.Success ? m.Groups[2].Value : Strings.T();
         var exclusions = string.IsNullOrEmpty(listText)
             ? new List<string>()
-            : listText.Split(Strings.Bv(), StringSplitOptions.None).ToList();
+            : listText.Replace(Strings.v(), Strings.W()).Replace(Strings.w(), Strings.X()).Split(Strings.Bv(), StringSplitOptions.None).ToList();
         return (accounts, exclusions);
     }
 
@@ -302,10 +302,6 @@ static class ProfileStore
     {
         var m = Regex.Match(obj, Strings.W() + key + Strings.be());
         if (!m.Success) return null;
-        return m.Groups[1].Value
-            .Replace(Strings.v(), Strings.W())
-            .Replace(Strings.w(), Strings.X())
-            .Replace(Strings.bD(), Strings.u())
-            .Replace(Strings.bd(), Strings.U());
+        return Regex.Unescape(m.Groups[1].Value);
     }
 }

@@ -7,7 +7,7 @@ public class ProfileStoreTests : VaultTest
     [Fact]
     public void ASavedVaultLoadsBackWithTheSameKeyAndQuotesBackslashesLineBreaks_TheWrongKeyDoesNotDecryptIt()
     {
-        var entry = Entry("Dice \"hola\"", group: "Grupo \"A\"", user: "C:\\Users\\ana", password: "p\\\"q", description: "línea 1\nlínea 2\r\nfin");
+        var entry = Entry("Dice \"hola\"", group: "Grupo \"A\"", user: "C:\\Users\\nora\\raíz", password: "p\\\"q", description: "línea 1\nlínea 2\r\nfin");
         WriteGroups(new[] { "Grupo \"A\"" }, entry);
 
         string[] values(BackupRecord e) => new[] { e.GetSourcePath(), e.GetTargetPath(), e.GetLastResult(), e.GetRemarks(), e.GetTitle() };
@@ -31,9 +31,9 @@ public class ProfileStoreTests : VaultTest
     {
         var entries = new List<BackupRecord> { Entry("Alfa", user: "a\"1"), Entry("Beta", group: "Trabajo", description: "x\ny") };
 
-        var (back, groups) = ProfileStore.Deserialize(ProfileStore.Serialize(entries, new List<string> { "Grupo 001", "Trabajo", "Vacío" }));
+        var (back, groups) = ProfileStore.Deserialize(ProfileStore.Serialize(entries, new List<string> { "Grupo 001", "Trabajo", "Vacío \"A\\B\"" }));
 
-        Assert.Equal(new[] { "Grupo 001", "Trabajo", "Vacío" }, groups);
+        Assert.Equal(new[] { "Grupo 001", "Trabajo", "Vacío \"A\\B\"" }, groups);
         Func<BackupRecord, string> text = e => e.GetSourcePath() + e.GetTargetPath() + e.GetRemarks() + e.GetTitle() + e.GetId();
         Assert.Equal(entries.Select(text), back.Select(text));
     }
