@@ -7,10 +7,10 @@ namespace MiriLia.Tests;
 public class WindowTests : VaultTest
 {
     [Fact]
-    public void AddEntry_RefusesAnEmptyNameThenSavesTheEntry()
+    public void AddEntry_RefusesAnEmptyNameThenSavesTheEntry_UnsavedEditsGoToTheirOwnEntry()
     {
-        Write();
-        Show(false, 60, Ready, Click(AddEntry), Ui.Answer(AddEntryTitle, AddEntrySave),
+        Write(Entry("Alfa", user: "a1"));
+        Show(false, 60, Ready, () => (Fields[1].Text = "a2") != "", Click(AddEntry), Ui.Answer(AddEntryTitle, AddEntrySave),
             () => Ui.Shows(Ui.Dialog(AddEntryTitle), ErrorName1),
             () =>
             {
@@ -18,11 +18,12 @@ public class WindowTests : VaultTest
                 boxes[0].Text = "Banco"; boxes[1].Text = "ana"; boxes[2].Text = "s3creta";
                 return Ui.Answer(AddEntryTitle, AddEntrySave)();
             },
-            () => Names.SequenceEqual(new[] { "Banco" }), Ui.CloseVault);
+            Ui.Answer(UnsavedChangesContinue, Yes), () => Names.SequenceEqual(new[] { "Alfa", "Banco" }), Ui.CloseVault);
 
-        var entry = Read().entries.Single();
-        Assert.Equal(new[] { "Banco", "ana", "s3creta", Grupo001 },
-                     new[] { entry.GetSourcePath(), entry.GetTargetPath(), entry.GetLastResult(), entry.GetTitle() });
+        var entries = Read().entries;
+        Assert.Equal(new[] { "Banco", "ana", "s3creta", Grupo001, "Alfa", "a2" },
+                     new[] { entries[0].GetSourcePath(), entries[0].GetTargetPath(), entries[0].GetLastResult(), entries[0].GetTitle(),
+                             entries[1].GetSourcePath(), entries[1].GetTargetPath() });
     }
 
     [Fact]

@@ -758,6 +758,7 @@ namespace App.Dialogs
                 if (selected < 0 || selected >= VisibleIndices.Count) return;
                 int entryIdx = VisibleIndices[selected];
                 if (entryIdx == SelectedIndex) return;
+                var clicked = Entries[entryIdx];
                 if (Dirty || PendingAttachments != null)
                 {
                     if (MessageBoxes.Confirm(Strings.UnsavedChangesConfirm, Strings.UnsavedChangesContinue) == DialogResult.Yes)
@@ -769,9 +770,10 @@ namespace App.Dialogs
                         FavoriteButton.BackColor = FavoriteBackColor; FavoriteButton.ForeColor = FavoriteForeColor;
                     }
                 }
-                selected = EntryList.SelectedIndex;
-                if (selected >= 0 && selected < VisibleIndices.Count) entryIdx = VisibleIndices[selected];
-                SelectEntry(entryIdx);
+                selected = VisibleIndices.IndexOf(Entries.IndexOf(clicked));
+                if (selected < 0) return;
+                EntryList.SelectedIndex = selected;
+                SelectEntry(VisibleIndices[selected]);
             }
 
             internal void OnSearchTextChanged(object? sender, EventArgs e)
@@ -831,7 +833,6 @@ namespace App.Dialogs
                 entry.SetRemarks(FieldBoxes[Strings.FieldDescription].Text);
                 if (PendingAttachments != null)
                 {
-                    PushUndo();
                     entry.SetNotes(PendingAttachments);
                     PendingAttachments = null;
                 }
@@ -1264,6 +1265,7 @@ namespace App.Dialogs
                 item.SetCreatedAt(t);
                 item.SetUpdatedAt(t);
                 entries.Insert(pos, item);
+                if (Owner.SelectedIndex >= pos) Owner.SelectedIndex++;
                 Owner.SaveVault();
                 Form.Close();
                 Owner.RefreshList(name);
