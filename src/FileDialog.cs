@@ -15,7 +15,7 @@ static class FilePickerDialog
                            UiTheme.CaptionFont, UiTheme.TextMuted);
         lblPath.AutoEllipsis = true;
 
-        var dlg = new Form
+        using var dlg = new Form
         {
             Text          = Strings.bG(),
             Size          = new Size(480, 340), StartPosition = FormStartPosition.CenterScreen,

@@ -25,7 +25,7 @@ class CircleIcon : Control
         g.DrawEllipse(pen, rect);
         using var font  = new Font(Strings.L(), 11f, FontStyle.Bold);
         using var brush = new SolidBrush(UiTheme.Accent);
-        var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+        using var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
         g.DrawString(Strings.bF(), font, brush, new RectangleF(0, 0, Width, Height), sf);
     }
 }

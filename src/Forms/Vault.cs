@@ -247,6 +247,7 @@ namespace App.Dialogs
             st.DeleteCategoryButton.Click += st.OnDeleteCategory;
             st.Window.Shown += st.OnShown;
             st.Window.ShowDialog();
+            st.Window.Dispose(); st.IdleTimer.Dispose(); st.AutoSaveTimer.Dispose(); st.SearchBlinkTimer.Dispose();
             return (st.Saved, st.FilePath, st.ReadOnly);
         }
 
@@ -385,11 +386,13 @@ namespace App.Dialogs
                 Color back = (e.State & DrawItemState.Selected) != 0 ? UiTheme.Accent : UiTheme.PanelBack;
                 Color fore = UiTheme.Primary;
                 using (var backBrush = new SolidBrush(back))
+                using (var foreBrush = new SolidBrush(fore))
+                using (var dividerPen = new Pen(UiTheme.Divider))
                 {
                     e.Graphics.FillRectangle(backBrush, e.Bounds);
-                    var format = new StringFormat { LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter, Alignment = StringAlignment.Center };
-                    e.Graphics.DrawString(EntryList.Items[e.Index]?.ToString() ?? string.Empty, UiTheme.ButtonFont, new SolidBrush(fore), e.Bounds, format);
-                    e.Graphics.DrawLine(new Pen(UiTheme.Divider), e.Bounds.X, e.Bounds.Bottom - 1, e.Bounds.Right, e.Bounds.Bottom - 1);
+                    using var format = new StringFormat { LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter, Alignment = StringAlignment.Center };
+                    e.Graphics.DrawString(EntryList.Items[e.Index]?.ToString() ?? string.Empty, UiTheme.ButtonFont, foreBrush, e.Bounds, format);
+                    e.Graphics.DrawLine(dividerPen, e.Bounds.X, e.Bounds.Bottom - 1, e.Bounds.Right, e.Bounds.Bottom - 1);
                 }
             }
 

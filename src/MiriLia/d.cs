@@ -11,7 +11,8 @@ namespace App.Dialogs
         {
             try
             {
-                return Registry.CurrentUser.OpenSubKey(keyPath)?.GetValue(Strings.BA())?.ToString() ?? Strings.T();
+                using var key = Registry.CurrentUser.OpenSubKey(keyPath);
+                return key?.GetValue(Strings.BA())?.ToString() ?? Strings.T();
             }
             catch
             {
@@ -23,7 +24,8 @@ namespace App.Dialogs
         {
             try
             {
-                Registry.CurrentUser.CreateSubKey(keyPath).SetValue(Strings.BA(), value);
+                using var key = Registry.CurrentUser.CreateSubKey(keyPath);
+                key.SetValue(Strings.BA(), value);
             }
             catch
             { }
@@ -40,7 +42,8 @@ namespace App.Dialogs
         {
             try
             {
-                string stored = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Strings.A())?.GetValue(Strings.Ba())?.ToString() ?? Strings.T();
+                using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Strings.A());
+                string stored = key?.GetValue(Strings.Ba())?.ToString() ?? Strings.T();
                 if (string.IsNullOrEmpty(stored))
                 {
                     return new List<string>();
@@ -71,7 +74,8 @@ namespace App.Dialogs
                     recent = recent.Take(8).ToList();
                 }
 
-                Microsoft.Win32.Registry.CurrentUser.CreateSubKey(Strings.A()).SetValue(Strings.Ba(), string.Join(Strings.S(), recent));
+                using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(Strings.A());
+                key.SetValue(Strings.Ba(), string.Join(Strings.S(), recent));
             }
             catch
             { }
