@@ -191,7 +191,7 @@ static class ProfileStore
         var listText = m.Success ? m.Groups[2].Value : Strings.T();
         var exclusions = string.IsNullOrEmpty(listText)
             ? new List<string>()
-            : listText.Replace(Strings.v(), Strings.W()).Replace(Strings.w(), Strings.X()).Split(Strings.Bv(), StringSplitOptions.None).ToList();
+            : Regex.Unescape(listText).Split(Strings.Bv(), StringSplitOptions.None).ToList();
         return (accounts, exclusions);
     }
 
