@@ -111,7 +111,7 @@ static class ProfileStore
     static (List<BackupRecord>, List<string>) DeduplicateAndDefault(
         List<BackupRecord> records, List<string> groups)
     {
-        foreach (var title in records.Select(r => r.GetTitle()).Distinct())
+        foreach (var title in records.Select(r => r.GetGroup()).Distinct())
             if (!groups.Contains(title)) groups.Add(title);
         if (groups.Count == 0) groups.Add(Strings.Bq());
         return (records, groups);
@@ -205,14 +205,14 @@ static class ProfileStore
             var a = accounts[i];
             sb.Append('{');
             Kv(sb, Strings.BY(), a.GetId());          sb.Append(',');
-            Kv(sb, Strings.By(), a.GetTitle());       sb.Append(',');
-            Kv(sb, Strings.BZ(), a.GetSourcePath());  sb.Append(',');
-            Kv(sb, Strings.Bz(), a.GetTargetPath());  sb.Append(',');
-            Kv(sb, Strings.bA(), a.GetLastResult());  sb.Append(',');
-            Kv(sb, Strings.ba(), a.GetRemarks());     sb.Append(',');
+            Kv(sb, Strings.By(), a.GetGroup());       sb.Append(',');
+            Kv(sb, Strings.BZ(), a.GetName());        sb.Append(',');
+            Kv(sb, Strings.Bz(), a.GetUser());        sb.Append(',');
+            Kv(sb, Strings.bA(), a.GetPassword());    sb.Append(',');
+            Kv(sb, Strings.ba(), a.GetDescription()); sb.Append(',');
             Kv(sb, Strings.bB(), a.GetCreatedAt());   sb.Append(',');
             Kv(sb, Strings.bb(), a.GetUpdatedAt());   sb.Append(',');
-            Kv(sb, Strings.bC(), a.GetNotes() ?? Strings.T());
+            Kv(sb, Strings.bC(), a.GetAttachments() ?? Strings.T());
             sb.Append('}');
         }
         sb.Append(']');
@@ -246,16 +246,16 @@ static class ProfileStore
             var record = new BackupRecord();
             record.SetId(ExtractField(obj, Strings.BY())
                 ?? Guid.NewGuid().ToString(Strings.aK()).Substring(0, 8));
-            record.SetTitle(ExtractField(obj, Strings.By()) ?? Strings.Bq());
-            record.SetSourcePath(ExtractField(obj, Strings.BZ()) ?? Strings.T());
-            record.SetTargetPath(ExtractField(obj, Strings.Bz()) ?? Strings.T());
-            record.SetLastResult(ExtractField(obj, Strings.bA()) ?? Strings.T());
-            record.SetRemarks(ExtractField(obj, Strings.ba()) ?? Strings.T());
+            record.SetGroup(ExtractField(obj, Strings.By()) ?? Strings.Bq());
+            record.SetName(ExtractField(obj, Strings.BZ()) ?? Strings.T());
+            record.SetUser(ExtractField(obj, Strings.Bz()) ?? Strings.T());
+            record.SetPassword(ExtractField(obj, Strings.bA()) ?? Strings.T());
+            record.SetDescription(ExtractField(obj, Strings.ba()) ?? Strings.T());
             record.SetCreatedAt(ExtractField(obj, Strings.bB())
                 ?? DateTime.Now.ToString(Strings.BR()));
             record.SetUpdatedAt(ExtractField(obj, Strings.bb())
                 ?? DateTime.Now.ToString(Strings.BR()));
-            record.SetNotes(ExtractField(obj, Strings.bC()) ?? Strings.T());
+            record.SetAttachments(ExtractField(obj, Strings.bC()) ?? Strings.T());
             result.Add(record);
         }
         return result;

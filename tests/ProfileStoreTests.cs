@@ -10,7 +10,7 @@ public class ProfileStoreTests : VaultTest
         var entry = Entry("Dice \"hola\"", group: "Grupo \"A\"", user: "C:\\Users\\nora\\raíz", password: "p\\\"q", description: "línea 1\nlínea 2\r\nfin");
         WriteGroups(new[] { "Grupo \"A\"" }, entry);
 
-        string[] values(BackupRecord e) => new[] { e.GetSourcePath(), e.GetTargetPath(), e.GetLastResult(), e.GetRemarks(), e.GetTitle() };
+        string[] values(BackupRecord e) => new[] { e.GetName(), e.GetUser(), e.GetPassword(), e.GetDescription(), e.GetGroup() };
         var (entries, groups) = Read();
         Assert.Equal(values(entry), values(entries.Single()));
         Assert.Equal(new[] { "Grupo \"A\"" }, groups);
@@ -23,7 +23,7 @@ public class ProfileStoreTests : VaultTest
         File.WriteAllText(VaultPath, ProfileStore.Encrypt("[{\"id\":\"1\",\"group\":\"Viejo\",\"name\":\"Alfa\",\"user\":\"ana\"}]", Key, new byte[16]));
 
         var (entries, groups) = Read();
-        Assert.Equal(new[] { "Alfa", "ana", "Viejo", "Viejo" }, new[] { entries[0].GetSourcePath(), entries[0].GetTargetPath(), entries[0].GetTitle(), groups.Single() });
+        Assert.Equal(new[] { "Alfa", "ana", "Viejo", "Viejo" }, new[] { entries[0].GetName(), entries[0].GetUser(), entries[0].GetGroup(), groups.Single() });
     }
 
     [Fact]
@@ -34,7 +34,7 @@ public class ProfileStoreTests : VaultTest
         var (back, groups) = ProfileStore.Deserialize(ProfileStore.Serialize(entries, new List<string> { "Grupo 001", "Trabajo", "Vacío \"A\\B\"" }));
 
         Assert.Equal(new[] { "Grupo 001", "Trabajo", "Vacío \"A\\B\"" }, groups);
-        Func<BackupRecord, string> text = e => e.GetSourcePath() + e.GetTargetPath() + e.GetRemarks() + e.GetTitle() + e.GetId();
+        Func<BackupRecord, string> text = e => e.GetName() + e.GetUser() + e.GetDescription() + e.GetGroup() + e.GetId();
         Assert.Equal(entries.Select(text), back.Select(text));
     }
 
@@ -45,6 +45,6 @@ public class ProfileStoreTests : VaultTest
         File.WriteAllText(VaultPath, "");
 
         foreach (var (entries, groups) in new[] { missing, Read() })
-            Assert.Equal(new[] { Strings.Grupo001 }, groups.Concat(entries.Select(e => e.GetSourcePath())));
+            Assert.Equal(new[] { Strings.Grupo001 }, groups.Concat(entries.Select(e => e.GetName())));
     }
 }

@@ -89,7 +89,7 @@ public class StartTests : VaultTest
             Ui.Password("nueva-clave"), Ready, () => Names.Single() == "Alfa", Ui.CloseVault);
 
         Assert.Null(ProfileStore.Decrypt(File.ReadAllText(VaultPath), KeyFor(Password)));
-        Assert.Equal("Alfa", ProfileStore.LoadProfile(VaultPath, KeyFor("nueva-clave")).Item1.Single().GetSourcePath());
+        Assert.Equal("Alfa", ProfileStore.LoadProfile(VaultPath, KeyFor("nueva-clave")).Item1.Single().GetName());
     }
 
     [Fact]
@@ -105,6 +105,6 @@ public class StartTests : VaultTest
         Assert.False(File.Exists(VaultPath) || File.Exists(VaultPath + BB()));
         Assert.Equal(moved, RegistryStore.ReadValue(AppName));
         Assert.Equal(moved, RecentDatabases.LoadRecent()[0]);
-        Assert.Equal("Alfa", ProfileStore.LoadProfile(moved, Key).Item1.Single().GetSourcePath());
+        Assert.Equal("Alfa", ProfileStore.LoadProfile(moved, Key).Item1.Single().GetName());
     }
 }

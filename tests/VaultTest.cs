@@ -33,7 +33,7 @@ public abstract class VaultTest : IDisposable
     private protected static BackupRecord Entry(string name, string group = "Grupo 001", string user = "", string password = "", string description = "")
     {
         var entry = new BackupRecord();
-        entry.SetSourcePath(name); entry.SetTitle(group); entry.SetTargetPath(user); entry.SetLastResult(password); entry.SetRemarks(description);
+        entry.SetName(name); entry.SetGroup(group); entry.SetUser(user); entry.SetPassword(password); entry.SetDescription(description);
         return entry;
     }
 
@@ -44,7 +44,7 @@ public abstract class VaultTest : IDisposable
 
     private protected (List<BackupRecord> entries, List<string> groups) Read() => ProfileStore.LoadProfile(VaultPath, Key);
 
-    protected string[] SavedNames => Read().entries.Select(e => e.GetSourcePath()).ToArray();
+    protected string[] SavedNames => Read().entries.Select(e => e.GetName()).ToArray();
 
     // The main window on the vault, as Program.Main opens it on the free plan.
     protected (bool Saved, string FilePath, bool ReadOnly) Show(bool readOnly, int seconds, params Func<bool>[] steps)

@@ -22,8 +22,8 @@ public class WindowTests : VaultTest
 
         var entries = Read().entries;
         Assert.Equal(new[] { "Banco", "ana", "s3creta", Grupo001, "Alfa", "a2" },
-                     new[] { entries[0].GetSourcePath(), entries[0].GetTargetPath(), entries[0].GetLastResult(), entries[0].GetTitle(),
-                             entries[1].GetSourcePath(), entries[1].GetTargetPath() });
+                     new[] { entries[0].GetName(), entries[0].GetUser(), entries[0].GetPassword(), entries[0].GetGroup(),
+                             entries[1].GetName(), entries[1].GetUser() });
     }
 
     [Fact]
@@ -32,11 +32,11 @@ public class WindowTests : VaultTest
         Write(Entry("Alfa", user: "a1"), Entry("Beta", user: "b1"));
         Show(false, 60, Ready, () => (Fields[1].Text = "a2") != "",
             () => Button(SaveChanges).BackColor == UiTheme.Accent, Click(SaveChanges),
-            () => Read().entries.Any(e => e.GetTargetPath() == "a2"),
+            () => Read().entries.Any(e => e.GetUser() == "a2"),
             () => (Fields[1].Text = "a3") != "", Ui.Do(() => Ui.All<ListBox>(Window).First().SelectedIndex = 1),
             Ui.Answer(UnsavedChangesContinue, Yes), Ui.CloseVault);
 
-        Assert.Equal(new[] { "a3", "b1" }, Read().entries.OrderBy(e => e.GetSourcePath()).Select(e => e.GetTargetPath()));
+        Assert.Equal(new[] { "a3", "b1" }, Read().entries.OrderBy(e => e.GetName()).Select(e => e.GetUser()));
     }
 
     [Fact]
@@ -70,7 +70,7 @@ public class WindowTests : VaultTest
             () => Groups.Single().Text == "Personal", Ui.CloseVault);
 
         var (entries, groups) = Read();
-        Assert.Equal(new[] { "Personal", "Personal" }, new[] { groups.Single(), entries.Single().GetTitle() });
+        Assert.Equal(new[] { "Personal", "Personal" }, new[] { groups.Single(), entries.Single().GetGroup() });
     }
 
     [Fact]
@@ -84,7 +84,7 @@ public class WindowTests : VaultTest
             () => Groups.Length == 1, Ui.CloseVault);
 
         var (entries, groups) = Read();
-        Assert.Equal(new[] { "Trabajo", "Beta" }, new[] { groups.Single(), entries.Single().GetSourcePath() });
+        Assert.Equal(new[] { "Trabajo", "Beta" }, new[] { groups.Single(), entries.Single().GetName() });
     }
 
     [Fact]
@@ -116,7 +116,7 @@ public class WindowTests : VaultTest
         Write(Entry("Alfa"));
         string png(int width) { using var bitmap = new Bitmap(width, 4); bitmap.Save(Folder + "/" + width); return Folder + "/" + width; }
         PictureBox[] pictures() => Ui.All<PictureBox>(Window).ToArray();
-        List<string> saved() => ImageBase64Codec.SplitPipeList(Read().entries[0].GetNotes());
+        List<string> saved() => ImageBase64Codec.SplitPipeList(Read().entries[0].GetAttachments());
         Clipboard.Clear();
 
         Show(false, 60, Ready, Click(AttachFile), Ui.PickFile(png(7)),

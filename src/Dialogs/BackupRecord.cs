@@ -6,25 +6,25 @@ class BackupRecord
     public void SetId(string value) { id = value; }
     string id = Guid.NewGuid().ToString(Strings.aK())[..8];
 
-    public string GetTitle() { return title; }
-    public void SetTitle(string value) { title = value; }
-    string title = Strings.Bq();
+    public string GetGroup() { return group; }
+    public void SetGroup(string value) { group = value; }
+    string group = Strings.Bq();
 
-    public string GetSourcePath() { return sourcePath; }
-    public void SetSourcePath(string value) { sourcePath = value; }
-    string sourcePath = Strings.T();
+    public string GetName() { return name; }
+    public void SetName(string value) { name = value; }
+    string name = Strings.T();
 
-    public string GetTargetPath() { return targetPath; }
-    public void SetTargetPath(string value) { targetPath = value; }
-    string targetPath = Strings.T();
+    public string GetUser() { return user; }
+    public void SetUser(string value) { user = value; }
+    string user = Strings.T();
 
-    public string GetLastResult() { return lastResult; }
-    public void SetLastResult(string value) { lastResult = value; }
-    string lastResult = Strings.T();
+    public string GetPassword() { return password; }
+    public void SetPassword(string value) { password = value; }
+    string password = Strings.T();
 
-    public string GetRemarks() { return remarks; }
-    public void SetRemarks(string value) { remarks = value; }
-    string remarks = Strings.T();
+    public string GetDescription() { return description; }
+    public void SetDescription(string value) { description = value; }
+    string description = Strings.T();
 
     public string GetCreatedAt() { return createdAt; }
     public void SetCreatedAt(string value) { createdAt = value; }
@@ -34,7 +34,7 @@ class BackupRecord
     public void SetUpdatedAt(string value) { updatedAt = value; }
     string updatedAt = DateTime.Now.ToString(Strings.BR());
 
-    public string GetNotes() { return notes; }
-    public void SetNotes(string value) { notes = value; }
-    string notes = Strings.T();
+    public string GetAttachments() { return attachments; }
+    public void SetAttachments(string value) { attachments = value; }
+    string attachments = Strings.T();
 }

@@ -22,7 +22,7 @@ namespace App.Dialogs
                                                                         bool readOnly = false, List<string>? categories = null)
         {
             var st = new VaultState { FilePath = filePath, Entries = entries, ReadOnly = readOnly, CipherBytes = cipherBytes, Key = key, Saved = false, Categories = categories ?? new List<string>() };
-            foreach (var g in st.Entries.Select(en => en.GetTitle()).Distinct())
+            foreach (var g in st.Entries.Select(en => en.GetGroup()).Distinct())
                 if (!st.Categories.Contains(g)) st.Categories.Add(g);
             if (st.Categories.Count == 0) st.Categories.Add(Strings.Grupo001);
             st.CurrentCategory = st.Categories[0];
@@ -413,14 +413,14 @@ namespace App.Dialogs
                     DetailPanel.Controls.Remove(button);
                 string list = SelectedIndex < 0 || SelectedIndex >= Entries.Count
                     ? string.Empty
-                    : PendingAttachments ?? Entries[SelectedIndex].GetNotes();
+                    : PendingAttachments ?? Entries[SelectedIndex].GetAttachments();
                 ShowAttachments(list);
             }
 
             internal void ShowSelectedDetails()
             {
                 PendingAttachments = null;
-                string list = SelectedIndex >= 0 && SelectedIndex < Entries.Count ? Entries[SelectedIndex].GetNotes() : string.Empty;
+                string list = SelectedIndex >= 0 && SelectedIndex < Entries.Count ? Entries[SelectedIndex].GetAttachments() : string.Empty;
                 ShowAttachments(list);
             }
 
@@ -476,7 +476,7 @@ namespace App.Dialogs
                 try
                 {
                     string data = ImageBase64Codec.FileToBase64(path);
-                    string current = SelectedIndex < 0 ? string.Empty : PendingAttachments ?? Entries[SelectedIndex].GetNotes();
+                    string current = SelectedIndex < 0 ? string.Empty : PendingAttachments ?? Entries[SelectedIndex].GetAttachments();
                     var list = ImageBase64Codec.SplitPipeList(current);
                     list.Add(data);
                     PendingAttachments = ImageBase64Codec.JoinPipeList(list);
@@ -496,7 +496,7 @@ namespace App.Dialogs
                     var bitmap = (dataObject?.GetData(Strings.ClipboardBitmapFormat) as Bitmap) ?? (dataObject?.GetData(Strings.ClipboardDibFormat) as Bitmap);
                     if (bitmap == null) return;
                     string data = ImageBase64Codec.ImageToBase64(bitmap);
-                    string current = SelectedIndex < 0 ? string.Empty : PendingAttachments ?? Entries[SelectedIndex].GetNotes();
+                    string current = SelectedIndex < 0 ? string.Empty : PendingAttachments ?? Entries[SelectedIndex].GetAttachments();
                     var list = ImageBase64Codec.SplitPipeList(current);
                     list.Add(data);
                     PendingAttachments = ImageBase64Codec.JoinPipeList(list);
@@ -558,13 +558,13 @@ namespace App.Dialogs
                 SelectedIndex = index;
                 var entry = Entries[index];
                 SuppressFieldEvents = true;
-                FieldBoxes[Strings.FieldEntryName].Text = entry.GetSourcePath();
-                FieldBoxes[Strings.FieldUser].Text = entry.GetTargetPath();
+                FieldBoxes[Strings.FieldEntryName].Text = entry.GetName();
+                FieldBoxes[Strings.FieldUser].Text = entry.GetUser();
                 ((TextBox)FieldBoxes[Strings.FieldPassword]).PasswordChar = '●';
-                FieldBoxes[Strings.FieldPassword].Text = entry.GetLastResult();
+                FieldBoxes[Strings.FieldPassword].Text = entry.GetPassword();
                 if (ShowPasswordButton != null)
                     ShowPasswordButton.Text = Strings.Show;
-                FieldBoxes[Strings.FieldDescription].Text = entry.GetRemarks();
+                FieldBoxes[Strings.FieldDescription].Text = entry.GetDescription();
                 if (FieldBoxes[Strings.FieldDescription] is RichTextBox rt) { rt.DetectUrls = false; rt.DetectUrls = true; }
                 InfoLabel.Text = Strings.InfoCreated + entry.GetCreatedAt() + Strings.InfoUpdated + entry.GetUpdatedAt();
                 SuppressFieldEvents = false;
@@ -584,9 +584,9 @@ namespace App.Dialogs
                 for (int i = 0; i < Entries.Count; i++)
                 {
                     var e = Entries[i];
-                    if (e.GetTitle() != CurrentCategory) continue;
-                    if (string.IsNullOrEmpty(SearchText) || e.GetSourcePath().Contains(SearchText, StringComparison.OrdinalIgnoreCase) || e.GetTargetPath().Contains(SearchText, StringComparison.OrdinalIgnoreCase) || e.GetRemarks().Contains(SearchText, StringComparison.OrdinalIgnoreCase))
-                        visibles.Add((i, e.GetSourcePath()));
+                    if (e.GetGroup() != CurrentCategory) continue;
+                    if (string.IsNullOrEmpty(SearchText) || e.GetName().Contains(SearchText, StringComparison.OrdinalIgnoreCase) || e.GetUser().Contains(SearchText, StringComparison.OrdinalIgnoreCase) || e.GetDescription().Contains(SearchText, StringComparison.OrdinalIgnoreCase))
+                        visibles.Add((i, e.GetName()));
                 }
                 visibles = visibles.OrderBy(x => x.Name).ToList();
                 int matchIdx = -1;
@@ -622,7 +622,7 @@ namespace App.Dialogs
             {
                 CategoryBar.SuspendLayout();
                 CategoryBar.Controls.Clear();
-                foreach (var g in Entries.Select(e => e.GetTitle()).Distinct())
+                foreach (var g in Entries.Select(e => e.GetGroup()).Distinct())
                     if (!Categories.Contains(g)) Categories.Add(g);
                 if (Categories.Count == 0) Categories.Add(Strings.Grupo001);
                 int bx = CategoryOffset;
@@ -815,7 +815,7 @@ namespace App.Dialogs
                     PushUndo();
                     foreach (var category in marked)
                     {
-                        Entries.RemoveAll(en => en.GetTitle() == category);
+                        Entries.RemoveAll(en => en.GetGroup() == category);
                         Categories.Remove(category);
                     }
                     if (Categories.Count == 0) Categories.Add(Strings.Grupo001);
@@ -830,19 +830,19 @@ namespace App.Dialogs
                 if (SelectedIndex < 0 || SelectedIndex >= Entries.Count) return;
                 PushUndo();
                 var entry = Entries[SelectedIndex];
-                entry.SetSourcePath(FieldBoxes[Strings.FieldEntryName].Text);
-                entry.SetTargetPath(FieldBoxes[Strings.FieldUser].Text);
-                entry.SetLastResult(FieldBoxes[Strings.FieldPassword].Text);
-                entry.SetRemarks(FieldBoxes[Strings.FieldDescription].Text);
+                entry.SetName(FieldBoxes[Strings.FieldEntryName].Text);
+                entry.SetUser(FieldBoxes[Strings.FieldUser].Text);
+                entry.SetPassword(FieldBoxes[Strings.FieldPassword].Text);
+                entry.SetDescription(FieldBoxes[Strings.FieldDescription].Text);
                 if (PendingAttachments != null)
                 {
-                    entry.SetNotes(PendingAttachments);
+                    entry.SetAttachments(PendingAttachments);
                     PendingAttachments = null;
                 }
                 entry.SetUpdatedAt(DateTime.Now.ToString(Strings.TimestampFormat));
                 SaveVault();
                 InfoLabel.Text = Strings.InfoCreated + entry.GetCreatedAt() + Strings.InfoUpdated + entry.GetUpdatedAt();
-                RefreshList(entry.GetSourcePath());
+                RefreshList(entry.GetName());
                 SavedValues = FieldBoxes.ToDictionary(kv => kv.Key, kv => kv.Value.Text);
                 Dirty = false;
                 AutoSaveTimer.Stop();
@@ -915,12 +915,12 @@ namespace App.Dialogs
                     return;
                 }
                 if (UndoStack.Count == 0) return;
-                string? selectedName = SelectedIndex >= 0 && SelectedIndex < Entries.Count ? Entries[SelectedIndex].GetSourcePath() : null;
+                string? selectedName = SelectedIndex >= 0 && SelectedIndex < Entries.Count ? Entries[SelectedIndex].GetName() : null;
                 RedoStack.Push(ProfileStore.Serialize(Entries, Categories));
                 var (entries, categories) = ProfileStore.Deserialize(UndoStack.Pop());
                 Entries = entries;
                 Categories = categories;
-                foreach (var g in Entries.Select(en => en.GetTitle()).Distinct())
+                foreach (var g in Entries.Select(en => en.GetGroup()).Distinct())
                     if (!Categories.Contains(g)) Categories.Add(g);
                 if (Categories.Count == 0) Categories.Add(Strings.Grupo001);
                 SaveVault();
@@ -943,12 +943,12 @@ namespace App.Dialogs
                     return;
                 }
                 if (RedoStack.Count == 0) return;
-                string? selectedName = SelectedIndex >= 0 && SelectedIndex < Entries.Count ? Entries[SelectedIndex].GetSourcePath() : null;
+                string? selectedName = SelectedIndex >= 0 && SelectedIndex < Entries.Count ? Entries[SelectedIndex].GetName() : null;
                 UndoStack.Push(ProfileStore.Serialize(Entries, Categories));
                 var (entries, categories) = ProfileStore.Deserialize(RedoStack.Pop());
                 Entries = entries;
                 Categories = categories;
-                foreach (var g in Entries.Select(en => en.GetTitle()).Distinct())
+                foreach (var g in Entries.Select(en => en.GetGroup()).Distinct())
                     if (!Categories.Contains(g)) Categories.Add(g);
                 if (Categories.Count == 0) Categories.Add(Strings.Grupo001);
                 SaveVault();
@@ -971,7 +971,7 @@ namespace App.Dialogs
                         var (entries, categories) = ProfileStore.LoadProfile(FilePath, CipherBytes);
                         Entries = entries;
                         Categories = categories;
-                        foreach (var g in Entries.Select(en => en.GetTitle()).Distinct())
+                        foreach (var g in Entries.Select(en => en.GetGroup()).Distinct())
                             if (!Categories.Contains(g)) Categories.Add(g);
                         if (Categories.Count == 0) Categories.Add(Strings.Grupo001);
                         if (!Categories.Contains(CurrentCategory)) CurrentCategory = Categories[0];
@@ -1026,7 +1026,7 @@ namespace App.Dialogs
                 if (string.IsNullOrWhiteSpace(newName) || newName == CurrentCategory) return;
                 PushUndo();
                 foreach (var entry in Entries.Where(MatchesCurrentCategory))
-                    entry.SetTitle(newName);
+                    entry.SetGroup(newName);
                 int i = Categories.IndexOf(CurrentCategory);
                 if (i >= 0) Categories[i] = newName; else Categories.Add(newName);
                 CurrentCategory = newName;
@@ -1035,7 +1035,7 @@ namespace App.Dialogs
                 RefreshList();
             }
 
-            internal bool MatchesCurrentCategory(BackupRecord entry) => entry.GetTitle() == CurrentCategory;
+            internal bool MatchesCurrentCategory(BackupRecord entry) => entry.GetGroup() == CurrentCategory;
 
             internal void OnDeleteCategory(object? sender, EventArgs e)
             {
@@ -1158,10 +1158,10 @@ namespace App.Dialogs
                 {
                     string target = ImagePath;
                     if (MessageBoxes.Confirm(Strings.RemoveImageConfirm, Strings.RemoveImageTitle) != DialogResult.Yes) return;
-                    var list = ImageBase64Codec.SplitPipeList(Owner.PendingAttachments ?? Owner.Entries[Owner.SelectedIndex].GetNotes());
+                    var list = ImageBase64Codec.SplitPipeList(Owner.PendingAttachments ?? Owner.Entries[Owner.SelectedIndex].GetAttachments());
                     list.Remove(target);
                     Owner.PendingAttachments = ImageBase64Codec.JoinPipeList(list);
-                    bool sameAsSaved = Owner.PendingAttachments == (Owner.SelectedIndex >= 0 && Owner.SelectedIndex < Owner.Entries.Count ? Owner.Entries[Owner.SelectedIndex].GetNotes() : string.Empty);
+                    bool sameAsSaved = Owner.PendingAttachments == (Owner.SelectedIndex >= 0 && Owner.SelectedIndex < Owner.Entries.Count ? Owner.Entries[Owner.SelectedIndex].GetAttachments() : string.Empty);
                     bool fieldsUnchanged = !Owner.FieldBoxes.Any(Owner.IsFieldModified);
                     if (sameAsSaved && fieldsUnchanged)
                     {
@@ -1260,11 +1260,11 @@ namespace App.Dialogs
                 var entries = Owner.Entries;
                 int pos = 0;
                 var item = new BackupRecord();
-                item.SetSourcePath(name);
-                item.SetTargetPath(FieldBoxes[Strings.FieldUser].Text);
-                item.SetLastResult(FieldBoxes[Strings.FieldPassword].Text);
-                item.SetRemarks(FieldBoxes[Strings.FieldDescription].Text);
-                item.SetTitle(Owner.CurrentCategory);
+                item.SetName(name);
+                item.SetUser(FieldBoxes[Strings.FieldUser].Text);
+                item.SetPassword(FieldBoxes[Strings.FieldPassword].Text);
+                item.SetDescription(FieldBoxes[Strings.FieldDescription].Text);
+                item.SetGroup(Owner.CurrentCategory);
                 item.SetCreatedAt(t);
                 item.SetUpdatedAt(t);
                 entries.Insert(pos, item);
