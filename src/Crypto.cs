@@ -77,17 +77,17 @@ static class ProfileStore
         string filePath, byte[] key)
     {
         var accounts = new List<BackupRecord>();
-        var exclusions = new List<string>();
+        var groups = new List<string>();
 
-        if (!File.Exists(filePath)) return DeduplicateAndDefault(accounts, exclusions);
+        if (!File.Exists(filePath)) return DeduplicateAndDefault(accounts, groups);
 
         try
         {
             var base64 = File.ReadAllText(filePath, Encoding.UTF8).Trim();
-            if (string.IsNullOrEmpty(base64)) return DeduplicateAndDefault(accounts, exclusions);
+            if (string.IsNullOrEmpty(base64)) return DeduplicateAndDefault(accounts, groups);
 
             var plain = Decrypt(base64, key);
-            if (plain == null) return DeduplicateAndDefault(accounts, exclusions);
+            if (plain == null) return DeduplicateAndDefault(accounts, groups);
             plain = plain.Trim();
 
             if (plain.StartsWith(Strings.BS()))
@@ -96,34 +96,34 @@ static class ProfileStore
             }
             else
             {
-                var dictJson     = ExtractJsonAfterMarker(plain, Strings.Bs(), '[', ']');
-                var listStrsJson = ExtractJsonAfterMarker(plain, Strings.BT(), '[', ']');
-                if (dictJson != null)     accounts   = ParseItems(dictJson);
-                if (listStrsJson != null) exclusions = ParseStringList(listStrsJson);
+                var dictJson   = ExtractJsonAfterMarker(plain, Strings.Bs(), '[', ']');
+                var groupsJson = ExtractJsonAfterMarker(plain, Strings.BT(), '[', ']');
+                if (dictJson != null)   accounts = ParseItems(dictJson);
+                if (groupsJson != null) groups   = ParseStringList(groupsJson);
             }
 
-            return DeduplicateAndDefault(accounts, exclusions);
+            return DeduplicateAndDefault(accounts, groups);
         }
-        catch { return DeduplicateAndDefault(accounts, exclusions); }
+        catch { return DeduplicateAndDefault(accounts, groups); }
     }
 
     // 將每筆資料的標題補入分組清單，清單為空時加入預設值
     static (List<BackupRecord>, List<string>) DeduplicateAndDefault(
         List<BackupRecord> records, List<string> groups)
     {
-        foreach (var title in records.Select(r => r.GetGroup()).Distinct())
-            if (!groups.Contains(title)) groups.Add(title);
+        foreach (var group in records.Select(r => r.GetGroup()).Distinct())
+            if (!groups.Contains(group)) groups.Add(group);
         if (groups.Count == 0) groups.Add(Strings.Bq());
         return (records, groups);
     }
 
     // 加密並寫入檔案
     public static void SaveProfile(string filePath, byte[] key, byte[] salt,
-        List<BackupRecord> accounts, List<string> exclusions)
+        List<BackupRecord> accounts, List<string> groups)
     {
         var dictJson  = AccountsToJson(accounts);
         var listJson  = Strings.BS()
-            + string.Join(Strings.aZ(), exclusions.Select(x => Strings.W() + EscapeJson(x) + Strings.W()))
+            + string.Join(Strings.aZ(), groups.Select(x => Strings.W() + EscapeJson(x) + Strings.W()))
             + Strings.Bt();
         var plainText = Strings.BU() + dictJson + Strings.Bu() + listJson + Strings.az();
         File.WriteAllText(filePath, Encrypt(plainText, key, salt), Encoding.UTF8);
@@ -175,10 +175,10 @@ static class ProfileStore
         return result;
     }
 
-    public static string Serialize(List<BackupRecord> accounts, List<string> exclusions)
+    public static string Serialize(List<BackupRecord> accounts, List<string> groups)
     {
         var dictJson = AccountsToJson(accounts);
-        var listText = string.Join(Strings.Bv(), exclusions)
+        var listText = string.Join(Strings.Bv(), groups)
             .Replace(Strings.X(), Strings.w())
             .Replace(Strings.W(), Strings.v());
         return Strings.BW() + dictJson + Strings.Bw() + listText + Strings.BX();
@@ -189,10 +189,10 @@ static class ProfileStore
         var m = Regex.Match(text, Strings.Bx(), RegexOptions.Singleline);
         var accounts = m.Success ? ParseItems(m.Groups[1].Value) : new List<BackupRecord>();
         var listText = m.Success ? m.Groups[2].Value : Strings.T();
-        var exclusions = string.IsNullOrEmpty(listText)
+        var groups = string.IsNullOrEmpty(listText)
             ? new List<string>()
             : Regex.Unescape(listText).Split(Strings.Bv(), StringSplitOptions.None).ToList();
-        return (accounts, exclusions);
+        return (accounts, groups);
     }
 
     // 產生 JSON 陣列字串
