@@ -17,11 +17,11 @@ namespace App.Dialogs
         // placeholder: supply the real fallback salt
         private static readonly byte[] LegacySalt = { 0, 0, 0, 0, 0, 0, 0, 0 };
 
-        public static (bool Saved, string FilePath, bool ReadOnly) Show(List<BackupRecord> entries, byte[] cipherBytes,
+        public static (bool Saved, string FilePath, bool ReadOnly) Show(List<BackupRecord> entries, byte[] vaultKey,
                                                                         string filePath, string key,
                                                                         bool readOnly = false, List<string>? categories = null)
         {
-            var st = new VaultState { FilePath = filePath, Entries = entries, ReadOnly = readOnly, CipherBytes = cipherBytes, Key = key, Saved = false, Categories = categories ?? new List<string>() };
+            var st = new VaultState { FilePath = filePath, Entries = entries, ReadOnly = readOnly, VaultKey = vaultKey, Key = key, Saved = false, Categories = categories ?? new List<string>() };
             foreach (var g in st.Entries.Select(en => en.GetGroup()).Distinct())
                 if (!st.Categories.Contains(g)) st.Categories.Add(g);
             if (st.Categories.Count == 0) st.Categories.Add(Strings.Grupo001);
@@ -40,9 +40,9 @@ namespace App.Dialogs
             st.MarkedForDeletion = new HashSet<string>(); st.DeleteUndoStack = new Stack<string>(); st.DeleteRedoStack = new Stack<string>();
             st.PendingAttachments = null;
             st.SavedValues = new Dictionary<string, string>();
-            st.FavoriteBackColor = UiTheme.Primary; st.FavoriteForeColor = UiTheme.Accent;
-            st.AutoSaveTimer = new System.Windows.Forms.Timer { Interval = 400 };
-            st.FavoriteBlink = false;
+            st.SaveBackColor = UiTheme.Primary; st.SaveForeColor = UiTheme.Accent;
+            st.SaveBlinkTimer = new System.Windows.Forms.Timer { Interval = 400 };
+            st.SaveBlink = false;
             st.SearchBlinkTimer = new System.Windows.Forms.Timer { Interval = 400 };
             st.BlinkState = false;
             st.SearchBackColor = UiTheme.Primary; st.SearchForeColor = UiTheme.Accent;
@@ -125,12 +125,12 @@ namespace App.Dialogs
             st.DetailPanel.AutoScroll = false;
             st.Window.Controls.Add(st.DetailPanel);
 
-            st.FavoriteButton     = UiTheme.CreateButton(Strings.SaveChanges,  false, 20, 0, 108, 34);
+            st.SaveButton         = UiTheme.CreateButton(Strings.SaveChanges,  false, 20, 0, 108, 34);
             var copyPasswordButton = UiTheme.CreateButton(Strings.CopyPassword, false, 138, 0, 108, 34);
             st.UndoButton         = UiTheme.CreateButton(Strings.Undo,         false, 256, 0, 62, 34);
             st.RedoButton         = UiTheme.CreateButton(Strings.Redo,         false, 328, 0, 62, 34);
             st.DeleteEntryButton  = UiTheme.CreateButton(Strings.DeleteEntry,  false, 400, 0, 110, 34);
-            st.DetailPanel.Controls.AddRange(new Control[] { st.FavoriteButton, copyPasswordButton, st.UndoButton, st.RedoButton, st.DeleteEntryButton });
+            st.DetailPanel.Controls.AddRange(new Control[] { st.SaveButton, copyPasswordButton, st.UndoButton, st.RedoButton, st.DeleteEntryButton });
 
             st.FieldBoxes         = new Dictionary<string, TextBoxBase>();
             st.ShowPasswordButton = null;
@@ -230,8 +230,8 @@ namespace App.Dialogs
             st.SearchBox.KeyDown += st.OnSearchKeyDown;
             st.SearchClearButton.Click += st.OnSearchClear;
             st.SearchBlinkTimer.Tick += st.OnSearchBlink;
-            st.FavoriteButton.Click += st.OnCommitClick;
-            st.AutoSaveTimer.Tick += st.OnFavoriteBlink;
+            st.SaveButton.Click += st.OnCommitClick;
+            st.SaveBlinkTimer.Tick += st.OnSaveBlink;
             st.Window.KeyDown += st.OnFormKeyDown;
             copyPasswordButton.Click += st.OnCopyPassword;
             st.DeleteEntryButton.Click += st.OnDeleteEntry;
@@ -247,7 +247,7 @@ namespace App.Dialogs
             st.DeleteCategoryButton.Click += st.OnDeleteCategory;
             st.Window.Shown += st.OnShown;
             st.Window.ShowDialog();
-            st.Window.Dispose(); st.IdleTimer.Dispose(); st.AutoSaveTimer.Dispose(); st.SearchBlinkTimer.Dispose();
+            st.Window.Dispose(); st.IdleTimer.Dispose(); st.SaveBlinkTimer.Dispose(); st.SearchBlinkTimer.Dispose();
             return (st.Saved, st.FilePath, st.ReadOnly);
         }
 
@@ -261,15 +261,15 @@ namespace App.Dialogs
             public string FilePath = "";
             public List<BackupRecord> Entries = null!;
             public List<string> Categories = null!;
-            public byte[] CipherBytes = null!;
+            public byte[] VaultKey = null!;
             public ListBox EntryList = null!;
             public bool SuppressFieldEvents;
             public Dictionary<string, TextBoxBase> FieldBoxes = null!;
             public Dictionary<string, string> SavedValues = null!;
             public bool Dirty;
-            public System.Windows.Forms.Timer AutoSaveTimer = null!;
-            public Button FavoriteButton = null!;
-            public Color FavoriteBackColor, FavoriteForeColor;
+            public System.Windows.Forms.Timer SaveBlinkTimer = null!;
+            public Button SaveButton = null!;
+            public Color SaveBackColor, SaveForeColor;
             public Panel DetailPanel = null!;
             public int SelectedIndex;
             public string? PendingAttachments;
@@ -296,7 +296,7 @@ namespace App.Dialogs
             public Color SearchBackColor, SearchForeColor;
             public bool BlinkState;
             public Stack<string> DeleteUndoStack = null!, DeleteRedoStack = null!;
-            public bool FavoriteBlink;
+            public bool SaveBlink;
             public DateTime LastActivity;
             public ActivityFilter IdleFilter = null!;
             public Label StatusLabel = null!;
@@ -400,8 +400,8 @@ namespace App.Dialogs
             {
                 if (SuppressFieldEvents) return;
                 Dirty = FieldBoxes.Any(IsFieldModified);
-                if (Dirty) { if (!AutoSaveTimer.Enabled) AutoSaveTimer.Start(); }
-                else { AutoSaveTimer.Stop(); FavoriteButton.BackColor = FavoriteBackColor; FavoriteButton.ForeColor = FavoriteForeColor; }
+                if (Dirty) { if (!SaveBlinkTimer.Enabled) SaveBlinkTimer.Start(); }
+                else { SaveBlinkTimer.Stop(); SaveButton.BackColor = SaveBackColor; SaveButton.ForeColor = SaveForeColor; }
             }
 
             internal bool IsFieldModified(KeyValuePair<string, TextBoxBase> field)
@@ -442,7 +442,7 @@ namespace App.Dialogs
                 int x = 4;
                 foreach (string data in images)
                 {
-                    var item = new ImageItem { Owner = this, ImagePath = data };
+                    var item = new ImageItem { Owner = this, ImageData = data };
                     Image? image = ImageBase64Codec.Base64ToImage(data);
                     if (image != null)
                     {
@@ -481,7 +481,7 @@ namespace App.Dialogs
                     list.Add(data);
                     PendingAttachments = ImageBase64Codec.JoinPipeList(list);
                     Dirty = true;
-                    if (!AutoSaveTimer.Enabled) AutoSaveTimer.Start();
+                    if (!SaveBlinkTimer.Enabled) SaveBlinkTimer.Start();
                     ReloadDetails();
                 }
                 catch (Exception ex) { MessageBoxes.Show(Strings.ErrorAttachFile + ex.Message); }
@@ -501,7 +501,7 @@ namespace App.Dialogs
                     list.Add(data);
                     PendingAttachments = ImageBase64Codec.JoinPipeList(list);
                     Dirty = true;
-                    if (!AutoSaveTimer.Enabled) AutoSaveTimer.Start();
+                    if (!SaveBlinkTimer.Enabled) SaveBlinkTimer.Start();
                     ReloadDetails();
                 }
                 catch (Exception ex) { MessageBoxes.Show(Strings.ErrorPasteImage + ex.Message); }
@@ -531,7 +531,7 @@ namespace App.Dialogs
 
             internal void SaveVault()
             {
-                ProfileStore.SaveProfile(FilePath, CipherBytes, ProfileStore.ReadSalt(FilePath) ?? new byte[16], Entries, Categories);
+                ProfileStore.SaveProfile(FilePath, VaultKey, ProfileStore.ReadSalt(FilePath) ?? new byte[16], Entries, Categories);
             }
 
             internal void ClearFields()
@@ -544,8 +544,8 @@ namespace App.Dialogs
                 Dirty = false;
                 if (MarkedForDeletion.Count == 0)
                 {
-                    AutoSaveTimer.Stop();
-                    FavoriteButton.BackColor = FavoriteBackColor; FavoriteButton.ForeColor = FavoriteForeColor;
+                    SaveBlinkTimer.Stop();
+                    SaveButton.BackColor = SaveBackColor; SaveButton.ForeColor = SaveForeColor;
                 }
                 AttachmentPanel.Controls.Clear();
                 foreach (var button in DetailPanel.Controls.OfType<Button>().Where(b => b.Tag?.ToString() == Strings.ClearTag).ToList())
@@ -570,8 +570,8 @@ namespace App.Dialogs
                 SuppressFieldEvents = false;
                 SavedValues = FieldBoxes.ToDictionary(kv => kv.Key, kv => kv.Value.Text);
                 Dirty = false;
-                AutoSaveTimer.Stop();
-                FavoriteButton.BackColor = FavoriteBackColor; FavoriteButton.ForeColor = FavoriteForeColor;
+                SaveBlinkTimer.Stop();
+                SaveButton.BackColor = SaveBackColor; SaveButton.ForeColor = SaveForeColor;
                 ShowSelectedDetails();
             }
 
@@ -769,8 +769,8 @@ namespace App.Dialogs
                     else
                     {
                         Dirty = false; PendingAttachments = null;
-                        AutoSaveTimer.Stop();
-                        FavoriteButton.BackColor = FavoriteBackColor; FavoriteButton.ForeColor = FavoriteForeColor;
+                        SaveBlinkTimer.Stop();
+                        SaveButton.BackColor = SaveBackColor; SaveButton.ForeColor = SaveForeColor;
                     }
                 }
                 selected = VisibleIndices.IndexOf(Entries.IndexOf(clicked));
@@ -845,24 +845,24 @@ namespace App.Dialogs
                 RefreshList(entry.GetName());
                 SavedValues = FieldBoxes.ToDictionary(kv => kv.Key, kv => kv.Value.Text);
                 Dirty = false;
-                AutoSaveTimer.Stop();
-                FavoriteButton.BackColor = FavoriteBackColor; FavoriteButton.ForeColor = FavoriteForeColor;
+                SaveBlinkTimer.Stop();
+                SaveButton.BackColor = SaveBackColor; SaveButton.ForeColor = SaveForeColor;
             }
 
             internal void OnCommitClick(object? sender, EventArgs e) => CommitChanges();
 
-            internal void OnFavoriteBlink(object? sender, EventArgs e)
+            internal void OnSaveBlink(object? sender, EventArgs e)
             {
                 bool hasMarked = MarkedForDeletion.Count > 0;
                 if (!Dirty && !hasMarked)
                 {
-                    AutoSaveTimer.Stop();
-                    FavoriteButton.BackColor = FavoriteBackColor; FavoriteButton.ForeColor = FavoriteForeColor;
+                    SaveBlinkTimer.Stop();
+                    SaveButton.BackColor = SaveBackColor; SaveButton.ForeColor = SaveForeColor;
                     return;
                 }
-                FavoriteBlink = !FavoriteBlink;
-                FavoriteButton.BackColor = FavoriteBlink ? UiTheme.Accent : FavoriteBackColor;
-                FavoriteButton.ForeColor = FavoriteBlink ? UiTheme.Primary : FavoriteForeColor;
+                SaveBlink = !SaveBlink;
+                SaveButton.BackColor = SaveBlink ? UiTheme.Accent : SaveBackColor;
+                SaveButton.ForeColor = SaveBlink ? UiTheme.Primary : SaveForeColor;
             }
 
             internal void OnFormKeyDown(object? sender, KeyEventArgs e)
@@ -908,8 +908,8 @@ namespace App.Dialogs
                     DeleteRedoStack.Push(category);
                     if (MarkedForDeletion.Count == 0 && !Dirty)
                     {
-                        AutoSaveTimer.Stop();
-                        FavoriteButton.BackColor = FavoriteBackColor; FavoriteButton.ForeColor = FavoriteForeColor;
+                        SaveBlinkTimer.Stop();
+                        SaveButton.BackColor = SaveBackColor; SaveButton.ForeColor = SaveForeColor;
                     }
                     RenderCategories();
                     return;
@@ -938,7 +938,7 @@ namespace App.Dialogs
                     var category = DeleteRedoStack.Pop();
                     MarkedForDeletion.Add(category);
                     DeleteUndoStack.Push(category);
-                    if (!AutoSaveTimer.Enabled) AutoSaveTimer.Start();
+                    if (!SaveBlinkTimer.Enabled) SaveBlinkTimer.Start();
                     RenderCategories();
                     return;
                 }
@@ -968,7 +968,7 @@ namespace App.Dialogs
                     if (!FileLock.ReadLockOwner(FilePath).HasValue)
                     {
                         FileLock.AcquireLock(FilePath);
-                        var (entries, categories) = ProfileStore.LoadProfile(FilePath, CipherBytes);
+                        var (entries, categories) = ProfileStore.LoadProfile(FilePath, VaultKey);
                         Entries = entries;
                         Categories = categories;
                         foreach (var g in Entries.Select(en => en.GetGroup()).Distinct())
@@ -995,7 +995,7 @@ namespace App.Dialogs
             internal void OnFormClosing(object? sender, FormClosingEventArgs e)
             {
                 IdleTimer.Stop();
-                AutoSaveTimer.Stop();
+                SaveBlinkTimer.Stop();
                 SearchBlinkTimer.Stop();
                 Application.RemoveMessageFilter(IdleFilter);
             }
@@ -1053,7 +1053,7 @@ namespace App.Dialogs
                 MarkedForDeletion.Add(CurrentCategory);
                 DeleteUndoStack.Push(CurrentCategory);
                 DeleteRedoStack.Clear();
-                if (!AutoSaveTimer.Enabled) AutoSaveTimer.Start();
+                if (!SaveBlinkTimer.Enabled) SaveBlinkTimer.Start();
                 RenderCategories();
             }
 
@@ -1066,7 +1066,7 @@ namespace App.Dialogs
                 foreach (var box in FieldBoxes.Values)
                     box.ReadOnly = block;
                 AddEntryButton.Enabled = !block;
-                FavoriteButton.Enabled = !block;
+                SaveButton.Enabled = !block;
                 DeleteEntryButton.Enabled = !block;
                 UndoButton.Enabled = !block;
                 RedoButton.Enabled = !block;
@@ -1118,7 +1118,7 @@ namespace App.Dialogs
                 var newSalt = new byte[16]; RandomNumberGenerator.Fill(newSalt);
                 var newKey = ProfileStore.DeriveKey(NewPasswordBox.Text, newSalt);
                 ProfileStore.SaveProfile(Owner.FilePath, newKey, newSalt, Owner.Entries, Owner.Categories);
-                Owner.CipherBytes = newKey;
+                Owner.VaultKey = newKey;
                 MessageLabel.ForeColor = Color.FromArgb(26, 122, 46);
                 MessageLabel.Text = Strings.VaultChangedOk;
                 OkButton.Enabled = false;
@@ -1147,7 +1147,7 @@ namespace App.Dialogs
 
         private sealed class ImageItem
         {
-            public string ImagePath = "";
+            public string ImageData = "";
             public Image Image = null!;
             public VaultState Owner = null!;
 
@@ -1156,7 +1156,7 @@ namespace App.Dialogs
                 if ((Owner.ReadOnly || Owner.CategoryLocked) && e.Button == MouseButtons.Right) return;
                 if (!Owner.ReadOnly && !Owner.CategoryLocked && e.Button == MouseButtons.Right)
                 {
-                    string target = ImagePath;
+                    string target = ImageData;
                     if (MessageBoxes.Confirm(Strings.RemoveImageConfirm, Strings.RemoveImageTitle) != DialogResult.Yes) return;
                     var list = ImageBase64Codec.SplitPipeList(Owner.PendingAttachments ?? Owner.Entries[Owner.SelectedIndex].GetAttachments());
                     list.Remove(target);
@@ -1167,14 +1167,14 @@ namespace App.Dialogs
                     {
                         Owner.PendingAttachments = null;
                         Owner.Dirty = false;
-                        Owner.AutoSaveTimer.Stop();
-                        Owner.FavoriteButton.BackColor = Owner.FavoriteBackColor;
-                        Owner.FavoriteButton.ForeColor = Owner.FavoriteForeColor;
+                        Owner.SaveBlinkTimer.Stop();
+                        Owner.SaveButton.BackColor = Owner.SaveBackColor;
+                        Owner.SaveButton.ForeColor = Owner.SaveForeColor;
                     }
                     else
                     {
                         Owner.Dirty = true;
-                        if (!Owner.AutoSaveTimer.Enabled) Owner.AutoSaveTimer.Start();
+                        if (!Owner.SaveBlinkTimer.Enabled) Owner.SaveBlinkTimer.Start();
                     }
                     Owner.ReloadDetails();
                     return;
