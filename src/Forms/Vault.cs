@@ -384,9 +384,8 @@ namespace App.Dialogs
             {
                 if (e.Index < 0) return;
                 Color back = (e.State & DrawItemState.Selected) != 0 ? UiTheme.Accent : UiTheme.PanelBack;
-                Color fore = UiTheme.Primary;
                 using (var backBrush = new SolidBrush(back))
-                using (var foreBrush = new SolidBrush(fore))
+                using (var foreBrush = new SolidBrush(UiTheme.Primary))
                 using (var dividerPen = new Pen(UiTheme.Divider))
                 {
                     e.Graphics.FillRectangle(backBrush, e.Bounds);
@@ -1156,10 +1155,9 @@ namespace App.Dialogs
                 if ((Owner.ReadOnly || Owner.CategoryLocked) && e.Button == MouseButtons.Right) return;
                 if (!Owner.ReadOnly && !Owner.CategoryLocked && e.Button == MouseButtons.Right)
                 {
-                    string target = ImageData;
                     if (MessageBoxes.Confirm(Strings.RemoveImageConfirm, Strings.RemoveImageTitle) != DialogResult.Yes) return;
                     var list = ImageBase64Codec.SplitPipeList(Owner.PendingAttachments ?? Owner.Entries[Owner.SelectedIndex].GetAttachments());
-                    list.Remove(target);
+                    list.Remove(ImageData);
                     Owner.PendingAttachments = ImageBase64Codec.JoinPipeList(list);
                     bool sameAsSaved = Owner.PendingAttachments == (Owner.SelectedIndex >= 0 && Owner.SelectedIndex < Owner.Entries.Count ? Owner.Entries[Owner.SelectedIndex].GetAttachments() : string.Empty);
                     bool fieldsUnchanged = !Owner.FieldBoxes.Any(Owner.IsFieldModified);
@@ -1257,7 +1255,6 @@ namespace App.Dialogs
                 if (string.IsNullOrWhiteSpace(name)) { ErrorLabel.Text = Strings.ErrorName1; return; }
                 Owner.PushUndo();
                 var t = DateTime.Now.ToString(Strings.TimestampFormat);
-                var entries = Owner.Entries;
                 int pos = 0;
                 var item = new BackupRecord();
                 item.SetName(name);
@@ -1267,7 +1264,7 @@ namespace App.Dialogs
                 item.SetGroup(Owner.CurrentCategory);
                 item.SetCreatedAt(t);
                 item.SetUpdatedAt(t);
-                entries.Insert(pos, item);
+                Owner.Entries.Insert(pos, item);
                 if (Owner.SelectedIndex >= pos) Owner.SelectedIndex++;
                 Owner.SaveVault();
                 Form.Close();

@@ -69,9 +69,9 @@ namespace App.Dialogs
                 recent.RemoveAll(entry => string.Equals(entry, path, StringComparison.OrdinalIgnoreCase));
                 recent.Insert(0, path);
 
-                if (recent.Count > 8)
+                if (recent.Count > MaxRecent)
                 {
-                    recent = recent.Take(8).ToList();
+                    recent = recent.Take(MaxRecent).ToList();
                 }
 
                 using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(Strings.A());

@@ -6,9 +6,7 @@ namespace App.Dialogs
     {
         public static string Prompt(string title, string message)
         {
-            (DialogResult dialogResult, string text) result = MessageBoxes.A(title, message, hasEyeButton: true);
-            DialogResult dialogResult = result.dialogResult;
-            string text = result.text;
+            var (dialogResult, text) = MessageBoxes.AskText(title, message, hasEyeButton: true);
             if (dialogResult != DialogResult.Yes)
             {
                 return null;

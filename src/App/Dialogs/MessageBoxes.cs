@@ -9,7 +9,7 @@ static class MessageBoxes
     public static DialogResult Confirm(string message, string title)
         => Ask(title, message, Strings.Yes, Strings.No).dialogResult == DialogResult.Yes ? DialogResult.Yes : DialogResult.No;
 
-    public static (DialogResult dialogResult, string text) A(string title, string message, bool hasEyeButton)
+    public static (DialogResult dialogResult, string text) AskText(string title, string message, bool hasEyeButton)
     {
         var input = UiTheme.CreateTextBox(20, 112, hasEyeButton ? 290 : 360, 28, password: hasEyeButton);
         Button? eye = null;

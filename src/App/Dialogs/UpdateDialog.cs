@@ -24,26 +24,26 @@ namespace App.Dialogs
                 string text = Strings.Ch();
                 if (!(license?.Edition == Strings.c() || (license?.MaxDevices ?? 999999) < 999999) && license?.CustomerName != null && DateTime.TryParse(license.CustomerName, out DateTime result))
                 {
-                    text = string.Format("{0}{1:" + Strings.bW() + "}", new object[2] { Strings.CI(), result });
+                    text = string.Format("{0}{1:" + Strings.bW() + "}", Strings.CI(), result);
                 }
-                Panel panel = new Panel
+                Panel header = new Panel
                 {
                     Dock = DockStyle.Top,
                     Height = 48,
                     BackColor = UiTheme.Primary
                 };
-                panel.Controls.Add(UiTheme.CreateLabel(Strings.b(), 0, 0, 380, 48, UiTheme.SubtitleFont, UiTheme.Accent, ContentAlignment.MiddleCenter));
-                form.Controls.Add(panel);
-                Panel panel2 = new Panel
+                header.Controls.Add(UiTheme.CreateLabel(Strings.b(), 0, 0, 380, 48, UiTheme.SubtitleFont, UiTheme.Accent, ContentAlignment.MiddleCenter));
+                form.Controls.Add(header);
+                Panel headerLine = new Panel
                 {
                     Dock = DockStyle.Top,
                     Height = 3,
                     BackColor = UiTheme.Accent
                 };
-                form.Controls.Add(panel2);
+                form.Controls.Add(headerLine);
                 Label label = UiTheme.CreateLabel(Strings.CJ() + text, 20, 62, 340, 90, UiTheme.BodyFont, UiTheme.TextDark, ContentAlignment.MiddleCenter);
                 form.Controls.Add(label);
-                LinkLabel linkLabel = new LinkLabel
+                LinkLabel websiteLink = new LinkLabel
                 {
                     Text = Strings.Cj(),
                     Location = new Point(20, 160),
@@ -53,8 +53,7 @@ namespace App.Dialogs
                     BackColor = Color.Transparent,
                     LinkColor = UiTheme.Accent
                 };
-                LinkLabel linkLabel2 = linkLabel;
-                linkLabel2.LinkClicked += delegate
+                websiteLink.LinkClicked += delegate
                 {
                     Process.Start(new ProcessStartInfo
                     {
@@ -62,8 +61,8 @@ namespace App.Dialogs
                         UseShellExecute = true
                     });
                 };
-                form.Controls.Add(linkLabel2);
-                LinkLabel linkLabel3 = new LinkLabel
+                form.Controls.Add(websiteLink);
+                LinkLabel buyLink = new LinkLabel
                 {
                     Text = Strings.CK(),
                     Location = new Point(20, 185),
@@ -73,8 +72,7 @@ namespace App.Dialogs
                     BackColor = Color.Transparent,
                     LinkColor = UiTheme.Accent
                 };
-                LinkLabel linkLabel4 = linkLabel3;
-                linkLabel4.LinkClicked += delegate
+                buyLink.LinkClicked += delegate
                 {
                     Process.Start(new ProcessStartInfo
                     {
@@ -82,8 +80,8 @@ namespace App.Dialogs
                         UseShellExecute = true
                     });
                 };
-                form.Controls.Add(linkLabel4);
-                LinkLabel linkLabel5 = new LinkLabel
+                form.Controls.Add(buyLink);
+                LinkLabel supportLink = new LinkLabel
                 {
                     Text = Strings.Ck(),
                     Location = new Point(20, 210),
@@ -93,8 +91,7 @@ namespace App.Dialogs
                     BackColor = Color.Transparent,
                     LinkColor = UiTheme.Accent
                 };
-                LinkLabel linkLabel6 = linkLabel5;
-                linkLabel6.LinkClicked += delegate
+                supportLink.LinkClicked += delegate
                 {
                     Process.Start(new ProcessStartInfo
                     {
@@ -102,7 +99,7 @@ namespace App.Dialogs
                         UseShellExecute = true
                     });
                 };
-                form.Controls.Add(linkLabel6);
+                form.Controls.Add(supportLink);
                 Button button = UiTheme.CreateButton(Strings.i(), isPrimary: true, 0, 245, 110, 34);
                 button.Click += delegate
                 {
@@ -124,7 +121,7 @@ namespace App.Dialogs
             }
             finally
             {
-                ((IDisposable)form)?.Dispose();
+                form.Dispose();
             }
         }
     }
