@@ -61,7 +61,7 @@ static class Program
             var (entries, groups) = ProfileStore.LoadProfile(path, key);
             var result = VaultLauncher.Show(entries, key, path, licenseKey, readOnly, groups);
             if (!result.ReadOnly) FileLock.ReleaseLock(path);
-            reopen = result.Saved;
+            reopen = result.Reopen;
             path = result.FilePath;
         }
     }

@@ -47,7 +47,7 @@ public abstract class VaultTest : IDisposable
     protected string[] SavedNames => Read().entries.Select(e => e.GetName()).ToArray();
 
     // The main window on the vault, as Program.Main opens it on the free plan.
-    protected (bool Saved, string FilePath, bool ReadOnly) Show(bool readOnly, int seconds, params Func<bool>[] steps)
+    protected (bool Reopen, string FilePath, bool ReadOnly) Show(bool readOnly, int seconds, params Func<bool>[] steps)
     {
         var (entries, groups) = Read();
         (bool, string, bool) result = default;

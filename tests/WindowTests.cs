@@ -163,7 +163,7 @@ public class WindowTests : VaultTest
             () => Ui.Shows(Ui.Dialog(AppName), an()), Ui.Answer(AppName, Cancel),
             () => Ui.Dialog(AppName) == null && Status.Text == FreeDaysSimple, Ui.CloseVault);
 
-        Assert.False(result.Saved);
+        Assert.False(result.Reopen);
         Assert.Null(LicenseService.LoadSavedLicense());
     }
 
@@ -173,7 +173,7 @@ public class WindowTests : VaultTest
         Write();
         var started = DateTime.Now;
 
-        Assert.True(Show(false, 660, Ready).Saved);
+        Assert.True(Show(false, 660, Ready).Reopen);
         Assert.InRange((DateTime.Now - started).TotalSeconds, 600, 660);
     }
 

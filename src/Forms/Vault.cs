@@ -17,11 +17,11 @@ namespace App.Dialogs
         // placeholder: supply the real fallback salt
         private static readonly byte[] LegacySalt = { 0, 0, 0, 0, 0, 0, 0, 0 };
 
-        public static (bool Saved, string FilePath, bool ReadOnly) Show(List<BackupRecord> entries, byte[] vaultKey,
+        public static (bool Reopen, string FilePath, bool ReadOnly) Show(List<BackupRecord> entries, byte[] vaultKey,
                                                                         string filePath, string key,
                                                                         bool readOnly = false, List<string>? categories = null)
         {
-            var st = new VaultState { FilePath = filePath, Entries = entries, ReadOnly = readOnly, VaultKey = vaultKey, Key = key, Saved = false, Categories = categories ?? new List<string>() };
+            var st = new VaultState { FilePath = filePath, Entries = entries, ReadOnly = readOnly, VaultKey = vaultKey, Key = key, Reopen = false, Categories = categories ?? new List<string>() };
             foreach (var g in st.Entries.Select(en => en.GetGroup()).Distinct())
                 if (!st.Categories.Contains(g)) st.Categories.Add(g);
             if (st.Categories.Count == 0) st.Categories.Add(Strings.Grupo001);
@@ -248,7 +248,7 @@ namespace App.Dialogs
             st.Window.Shown += st.OnShown;
             st.Window.ShowDialog();
             st.Window.Dispose(); st.IdleTimer.Dispose(); st.SaveBlinkTimer.Dispose(); st.SearchBlinkTimer.Dispose();
-            return (st.Saved, st.FilePath, st.ReadOnly);
+            return (st.Reopen, st.FilePath, st.ReadOnly);
         }
 
         private sealed class VaultState
@@ -256,7 +256,7 @@ namespace App.Dialogs
             public Form Window = null!;
             public License? License;
             public string Key = "";
-            public bool Saved;
+            public bool Reopen;
             public System.Windows.Forms.Timer IdleTimer = null!;
             public string FilePath = "";
             public List<BackupRecord> Entries = null!;
@@ -324,7 +324,7 @@ namespace App.Dialogs
                     {
                         Key = prompt.GetValue();
                         MessageBoxes.Show(Strings.UnlockedMessage, Strings.UnlockedTitle);
-                        Saved = true;
+                        Reopen = true;
                         IdleTimer.Stop();
                         Window.Close();
                     }
@@ -374,7 +374,7 @@ namespace App.Dialogs
                 {
                     FilePath = path;
                     RegistryStore.WriteValue(Strings.AppName, path);
-                    Saved = true;
+                    Reopen = true;
                     IdleTimer.Stop();
                     Window.Close();
                 }
@@ -985,7 +985,7 @@ namespace App.Dialogs
                 }
                 if ((DateTime.Now - LastActivity).TotalSeconds >= 600)
                 {
-                    Saved = true;
+                    Reopen = true;
                     IdleTimer.Stop();
                     Window.Close();
                 }
@@ -1122,7 +1122,7 @@ namespace App.Dialogs
                 MessageLabel.Text = Strings.VaultChangedOk;
                 OkButton.Enabled = false;
                 Form.Close();
-                Owner.Saved = true;
+                Owner.Reopen = true;
                 Owner.IdleTimer.Stop();
                 Owner.Window.Close();
             }
